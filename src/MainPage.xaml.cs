@@ -1,0 +1,33 @@
+using Microsoft.AspNetCore.Components.WebView;
+#if IOS || MACCATALYST
+using Foundation;
+#endif
+
+namespace Transcribe2Text;
+
+public partial class MainPage : ContentPage
+{
+    public MainPage()
+    {
+        // Initialize MAUI XAML components and wire up lifecycle events
+        InitializeComponent();
+        blazorWebView.BlazorWebViewInitialized += OnBlazorWebViewInitialized;
+    }
+
+    private void OnBlazorWebViewInitialized(
+        object? sender,
+        BlazorWebViewInitializedEventArgs e)
+    {
+        // Enable web debugging aids in DEBUG or DEVELOPMENT builds.
+#if DEBUG || DEVELOPMENT
+#if IOS || MACCATALYST
+        // iOS/macOS: WKWebView supports Safari Web Inspector — look for
+        // "Transcribe2Text ▸ Show Inspector" in your Safari Develop menu.
+        e.WebView.Configuration.Preferences
+            .SetValueForKey((NSNumber)true, new NSString("developerExtrasEnabled"));
+#elif ANDROID
+        e.WebView.Settings.JavaScriptEnabled = true;
+#endif
+#endif
+    }
+}

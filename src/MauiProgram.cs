@@ -1,0 +1,42 @@
+using CommunityToolkit.Maui;
+using CommunityToolkit.Maui.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
+using Transcribe2Text.Update;
+
+namespace Transcribe2Text;
+
+public static class MauiProgram
+{
+    public static Microsoft.Maui.Hosting.MauiApp CreateMauiApp()
+    {
+        // Builds the app's host, registering the Blazor web view and the release, update, about
+        // and licence services before the container is built.
+        var builder = Microsoft.Maui.Hosting.MauiApp.CreateBuilder();
+        builder
+            .UseMauiApp<App>()
+            .UseMauiCommunityToolkit()
+            .UseMauiCommunityToolkitCore()
+            .ConfigureFonts(fonts => { });
+        builder.Services.AddMauiBlazorWebView();
+        // One options instance is filled here and registered as a singleton, so every consumer
+        // shares the same app name, asset name, repository URL and update file name.
+        global::Transcribe2Text.Update.ReleaseManagerOptions releaseManagerOptions = new global::Transcribe2Text.Update.ReleaseManagerOptions();
+        {
+            releaseManagerOptions.AppName = DisplayInfo.AppName;
+            releaseManagerOptions.AssetName = DisplayInfo.AppName;
+            releaseManagerOptions.GitHubRepositoryUrl = DisplayInfo.AppRepositoryUrl;
+            releaseManagerOptions.UpdateFileName = DisplayInfo.UpdateFileName;
+            releaseManagerOptions.TraceSource = null;
+        }
+        builder.Services.AddSingleton<global::Transcribe2Text.Update.ReleaseManagerOptions>(releaseManagerOptions);
+        builder.Services.AddSingleton<IReleaseManager, GitHubReleaseManager>();
+        builder.Services.AddSingleton<IUpdaterBootstrapper, UpdaterBootstrapper>();
+        builder.Services.AddSingleton<IUpdaterArgumentsProvider, DefaultUpdaterArgumentsProvider>();
+        // Scoped rather than singleton, so each scope resolves its own update service instance.
+        builder.Services.AddScoped<IUpdateService, AvaloniaUpdateService>();
+        builder.Services.AddSingleton<IAppAboutService, AppAboutService>();
+        builder.Services.AddSingleton<ILicenseService, LicenseService>();
+        return builder.Build();
+    }
+}
