@@ -9,6 +9,8 @@ public class AppDelegate : Microsoft.Maui.MauiUIApplicationDelegate
 {
     private const string SupportUrl = "https://www.vendor.example/support";
 
+    protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+
     [Export("buildMenuWithBuilder:")]
     public override void BuildMenu(IUIMenuBuilder builder)
     {

@@ -7,6 +7,10 @@ namespace Transcribe2Text;
 
 public partial class MainPage : ContentPage
 {
+    /// <summary>
+    /// Partial class: the XAML file supplies the BlazorWebView and wires its initialized event
+    /// here.
+    /// </summary>
     public MainPage()
     {
         // Initialize MAUI XAML components and wire up lifecycle events
@@ -14,6 +18,9 @@ public partial class MainPage : ContentPage
         blazorWebView.BlazorWebViewInitialized += OnBlazorWebViewInitialized;
     }
 
+    /// <summary>
+    /// Raised once the embedded web view is ready; debug builds enable its developer tools.
+    /// </summary>
     private void OnBlazorWebViewInitialized(
         object? sender,
         BlazorWebViewInitializedEventArgs e)
@@ -27,6 +34,8 @@ public partial class MainPage : ContentPage
             .SetValueForKey((NSNumber)true, new NSString("developerExtrasEnabled"));
 #elif ANDROID
         e.WebView.Settings.JavaScriptEnabled = true;
+#elif WINDOWS
+        e.WebView.CoreWebView2.Settings.AreDevToolsEnabled = true;
 #endif
 #endif
     }

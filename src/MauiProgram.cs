@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Core;
+using CommunityToolkit.Maui.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
 using Transcribe2Text.Update;
@@ -37,6 +38,11 @@ public static class MauiProgram
         builder.Services.AddScoped<IUpdateService, AvaloniaUpdateService>();
         builder.Services.AddSingleton<IAppAboutService, AppAboutService>();
         builder.Services.AddSingleton<ILicenseService, LicenseService>();
+        // The Transcribe page's services: local Whisper, the Mac recorder and player, the save dialog.
+        builder.Services.AddSingleton<WhisperLocalService>();
+        builder.Services.AddSingleton<IAudioRecorderService, MacAudioRecorderService>();
+        builder.Services.AddSingleton<IAudioPlaybackService, MacAudioPlaybackService>();
+        builder.Services.AddSingleton<IFileSaver>(FileSaver.Default);
         return builder.Build();
     }
 }

@@ -86,6 +86,18 @@ internal sealed class TranscriptionTextBuilder
             end;
     }
 
+    /// <summary>
+    /// Closes the paragraph in progress and returns the paragraphs separated by a blank line.
+    /// </summary>
+    public string Build()
+    {
+        CompleteParagraph();
+
+        return string.Join(
+            Environment.NewLine + Environment.NewLine,
+            _paragraphs);
+    }
+
     private void CompleteParagraph()
     {
         var paragraph =

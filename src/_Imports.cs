@@ -8,3 +8,4 @@ global using Microsoft.AspNetCore.Components.Routing;
 global using Microsoft.AspNetCore.Components.Web;
 global using Microsoft.AspNetCore.Components.Web.Virtualization;
 global using Microsoft.JSInterop;
+global using Transcribe2Text.Services.Licensing;

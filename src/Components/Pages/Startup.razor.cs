@@ -110,7 +110,8 @@ public partial class Startup
 
         try
         {
-            await DownloadModelAsync(WhisperModelUrl, WhisperModelPath);
+            // TRANSCRIBE2TEXT_WHISPER_MODEL_URL can point the download at another server.
+            await DownloadModelAsync(Environment.GetEnvironmentVariable("TRANSCRIBE2TEXT_WHISPER_MODEL_URL") ?? WhisperModelUrl, WhisperModelPath);
             // A transfer can end early without throwing, so readiness is checked again against the
             // minimum size.
             statusMessage = IsWhisperModelReady()

@@ -113,7 +113,7 @@ namespace Transcribe2Text.Components.Pages
 
                 if (!saved)
                 {
-                    var folder = Microsoft.Maui.Storage.FileSystem.Current.DocumentsDirectory;
+                    var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
                     var path = Path.Combine(folder, fileName);
 
                     await File.WriteAllTextAsync(path, content);
@@ -345,6 +345,42 @@ namespace Transcribe2Text.Components.Pages
 
             if (stateChanged)
                 StateHasChanged();
+        }
+
+        /// <summary>
+        /// Reads the player's state into the page; the highlighted block follows the position.
+        /// </summary>
+        private Task RefreshAudioPlaybackStateAsync()
+        {
+            var position = AudioPlayback.Position;
+            isAudioPlaying = AudioPlayback.IsPlaying;
+            playbackPositionSeconds = position.TotalSeconds;
+            UpdateActiveSegmentForAutoScroll(position, isAudioPlaying);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Refreshes the playback state four times a second until playback stops or the token is
+        /// cancelled.
+        /// </summary>
+        private async Task DispatchPlaybackUpdatesAsync(CancellationToken cancellationToken)
+        {
+            try
+            {
+                while (!cancellationToken.IsCancellationRequested && isAudioPlaying)
+                {
+                    await Task.Delay(250, cancellationToken);
+                    await InvokeAsync(async () =>
+                    {
+                        await RefreshAudioPlaybackStateAsync();
+                        StateHasChanged();
+                    });
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // Stopped by StopPlaybackTimer.
+            }
         }
 
         private async Task StopAudioPlaybackSafelyAsync()

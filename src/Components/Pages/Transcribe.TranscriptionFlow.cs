@@ -423,6 +423,48 @@ namespace Transcribe2Text.Components.Pages
             }
         }
 
+        private TranscriptionOptions CreateTranscriptionOptions(string audioPath, CancellationToken cancellationToken)
+        {
+            // "meeting.whisper.wav" suggests "meeting" for the saved transcript.
+            var name = Path.GetFileNameWithoutExtension(audioPath);
+            if (name.EndsWith(".whisper", StringComparison.OrdinalIgnoreCase))
+                name = name[..^".whisper".Length];
+
+            return new TranscriptionOptions(
+                automaticParagraphFormatting,
+                includeTimestamps,
+                namesAndTerms,
+                name,
+                cancellationToken);
+        }
+
+        private static async Task<string> DrainStreamAsync(StreamReader reader, CancellationToken cancellationToken)
+        {
+            return await reader.ReadToEndAsync(cancellationToken);
+        }
+
+        /// <summary>
+        /// The last 500 characters of a process's output, on one line, for the log.
+        /// </summary>
+        private static string ExcerptProcessOutput(string output)
+        {
+            var text = output.Trim().ReplaceLineEndings(" ");
+            return text.Length <= 500 ? text : "..." + text[^500..];
+        }
+
+        private static void SilentlyDeleteFile(string? path)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(path) && File.Exists(path))
+                    File.Delete(path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Left for the temporary-audio cleanup.
+            }
+        }
+
         private async Task ResetBrowserFileInputAsync()
         {
             try

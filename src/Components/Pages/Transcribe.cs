@@ -48,6 +48,7 @@ namespace Transcribe2Text.Components.Pages
         private CancellationTokenSource? playbackTimerCancellationSource;
         private int? activePlaybackSegmentIndex;
         private int? pendingPlaybackSegmentScrollIndex;
+        private double playbackPositionSeconds;
 
         // env progresso upload
         private int uploadProgress = 0;

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Maui.Storage;
 using Microsoft.AspNetCore.Components;
-using Transcribe2Text.Updating;
+using Transcribe2Text.Update;
 using AppParameters = Transcribe2Text.ApplicationConfiguration.TranscriptionApplicationDefaults;
 
 namespace Transcribe2Text.Components.Pages

@@ -89,6 +89,22 @@ namespace Transcribe2Text.Components.Pages
             }
         }
 
+        /// <summary>
+        /// Ends the previous session before a new recording: a running transcription is cancelled,
+        /// its playback stopped and its temporary audio deleted.
+        /// </summary>
+        private async Task ResetCurrentTranscriptionSessionAsync()
+        {
+            TranscriptionSessionMaintenance.CancelAndDispose(transcriptionCancellationSource);
+            transcriptionCancellationSource = null;
+            isCancellingTranscription = false;
+            transcriptionReportError = null;
+
+            await StopAudioPlaybackSafelyAsync();
+            SilentlyDeleteFile(lastRecordedFile);
+            SilentlyDeleteFile(transcriptionResult?.OriginalPath);
+        }
+
         private async Task StateForStopTranscricaoAudioAsync(string? path)
         {
             if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path))
