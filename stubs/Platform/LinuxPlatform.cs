@@ -20,7 +20,7 @@ public static class LinuxPlatform
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var cache = dataRoot is null ? Environment.GetEnvironmentVariable("XDG_CACHE_HOME") ?? Path.Combine(home, ".cache") : Path.Combine(dataRoot, "cache");
-        var data = dataRoot is null ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) : Path.Combine(dataRoot, "data");
+        var data = dataRoot is null ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify) : Path.Combine(dataRoot, "data");
         MainDispatcher = mainDispatcher ?? MainDispatcher;
 
         SetInternal(typeof(FileSystem), "SetCurrent", new LinuxFileSystem(cache, data));
