@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace Transcribe2Text;
 
 public static class AudioPlaybackTimeCalculator
@@ -6,7 +8,7 @@ public static class AudioPlaybackTimeCalculator
     /// The segment whose time span holds the position (start inclusive, end exclusive); false
     /// when the position falls outside every segment.
     /// </summary>
-    public static bool TryGetActiveSegmentIndex(TimeSpan position, IReadOnlyList<TranscriptionSegment> segments, out int? index)
+    public static bool TryGetActiveSegmentIndex(TimeSpan position, IReadOnlyList<TranscriptionSegment> segments, [NotNullWhen(true)] out int? index)
     {
         for (var i = 0; i < segments.Count; i++)
         {

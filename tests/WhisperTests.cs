@@ -104,4 +104,17 @@ public class WhisperTests
             document.Format(TranscriptionExportFormat.SubRip, false));
         Assert.Equal(("srt", "TXT"), (TranscriptionExportFormats.GetExtension(TranscriptionExportFormat.SubRip), TranscriptionExportFormats.GetDisplayName(TranscriptionExportFormat.PlainText)));
     }
+
+    [Fact]
+    public void ThePlaybackPositionFindsTheBlockItFallsIn()
+    {
+        TranscriptionSegment[] segments = [new("a", TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)), new("b", TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(4))];
+
+        Assert.True(AudioPlaybackTimeCalculator.TryGetActiveSegmentIndex(TimeSpan.FromSeconds(3), segments, out var index));
+        Assert.Equal(1, index);
+        Assert.False(AudioPlaybackTimeCalculator.TryGetActiveSegmentIndex(TimeSpan.FromSeconds(2), segments, out index));
+        Assert.Null(index);
+        Assert.True(AudioPlaybackTimeCalculator.TryGetActiveSegmentIndex(TimeSpan.FromSeconds(1.5), segments, out index));
+        Assert.Equal(0, index);
+    }
 }

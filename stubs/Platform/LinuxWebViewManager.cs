@@ -15,8 +15,7 @@ using Microsoft.Extensions.FileProviders;
 
 namespace Transcribe2Text.Linux;
 
-internal sealed class LinuxWebViewManager(IServiceProvider services, Dispatcher dispatcher, Uri appBaseUri, IFileProvider files, string hostPage)
-    : WebViewManager(services, dispatcher, appBaseUri, files, new JSComponentConfigurationStore(), hostPage)
+internal sealed class LinuxWebViewManager : WebViewManager
 {
     private const string ExternalBridge = """
         (() => {
@@ -33,9 +32,17 @@ internal sealed class LinuxWebViewManager(IServiceProvider services, Dispatcher 
 
     private readonly HttpListener listener = new();
     private readonly Channel<string> outgoing = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
+    private readonly Uri appBaseUri;
     private WebSocket? page;
 
-    public Uri StartUrl { get; private set; } = appBaseUri;
+    public LinuxWebViewManager(IServiceProvider services, Dispatcher dispatcher, Uri appBaseUri, IFileProvider files, string hostPage)
+        : base(services, dispatcher, appBaseUri, files, new JSComponentConfigurationStore(), hostPage)
+    {
+        this.appBaseUri = appBaseUri;
+        StartUrl = appBaseUri;
+    }
+
+    public Uri StartUrl { get; private set; }
 
     public Uri Start()
     {
