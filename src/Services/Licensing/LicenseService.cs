@@ -43,9 +43,9 @@ public sealed class LicenseService : ILicenseService, IUserFacingLicenseOperatio
             Save(stored);
             return ToState(stored, isTransient: false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
-            // The server could not be reached: the local state stands until the next sync.
+            // The server could not be reached or gave no answer: the local state stands until the next sync.
             return ToState(stored, isTransient: true);
         }
     }
@@ -69,7 +69,7 @@ public sealed class LicenseService : ILicenseService, IUserFacingLicenseOperatio
             Save(stored);
             return new LicenseOperationResult(true, answer.Message ?? "License activated.", ToState(stored, false));
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             return new LicenseOperationResult(false, "The license server could not be reached. Check your connection and try again.", ToState(stored, true));
         }
