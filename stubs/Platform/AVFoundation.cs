@@ -89,8 +89,6 @@ namespace AVFoundation
             ISampleProvider samples = reader?.ToSampleProvider() ?? new SilenceProvider(WaveFormat.CreateIeeeFloatWaveFormat(rate, channels)).ToSampleProvider();
             if (samples.WaveFormat.Channels == 2 && channels == 1)
                 samples = samples.ToMono();
-            if (samples.WaveFormat.Channels == 1 && channels == 2)
-                samples = samples.ToStereo();
             if (samples.WaveFormat.SampleRate != rate)
                 samples = new WdlResamplingSampleProvider(samples, rate);
             WaveFileWriter.CreateWaveFile16(url.Path, new OffsetSampleProvider(samples) { LeadOut = elapsed }.Take(elapsed));
