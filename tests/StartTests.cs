@@ -24,8 +24,9 @@ public class StartTests
             var line = await host.StandardOutput.ReadLineAsync();
             Assert.Contains($"open http://127.0.0.1:{port}/", line);
 
-            var shown = await ReadInBrowserAsync($"http://127.0.0.1:{port}/", "Download Whisper model");
+            var shown = await ReadInBrowserAsync($"http://127.0.0.1:{port}/", "Unable to check available downloads.");
             Assert.Contains("Unable to check available downloads.", shown);
+            Assert.Contains("Download Whisper model", shown);
         }
         finally
         {
