@@ -21,7 +21,7 @@ public class AppDelegate : Microsoft.Maui.MauiUIApplicationDelegate
         // Remove Find... (Cmd+F) — not implemented
         builder.RemoveMenu(UIMenuIdentifier.Find);
         // Remove Close (Cmd+W) — app only has one window
-        builder.RemoveMenu(UIMenuIdentifier.File);
+        builder.RemoveMenu(UIMenuIdentifier.Close);
         // Rebuild Help menu: remove built-in search, add Apple Support and Support actions
         builder.RemoveMenu(UIMenuIdentifier.Help);
 

@@ -12,11 +12,12 @@ public static class LanguageService
         ["save"] = "Salvar",
         ["saving"] = "Salvando...",
         ["RecordingStartFailed"] = "Não foi possível gravar ou transcrever o áudio.",
-        ["NoRecordedAudioFound"] = "Nenhum áudio gravado foi encontrado.",
-        ["Gravando... Confirme as permissões caso o sistema solicite."] = "Gravando... Confirme as permissões caso o sistema solicite.",
     };
 
     public static string T(string key) => Texts.TryGetValue(key, out var text) ? text : key;
 
-    public static string Text(string key, string fallback) => Texts.TryGetValue(key, out var text) ? text : fallback;
+    /// <summary>
+    /// A text given in Portuguese and in English; the interface shows the Portuguese one.
+    /// </summary>
+    public static string Text(string portuguese, string english) => portuguese;
 }

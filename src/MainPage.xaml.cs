@@ -34,6 +34,7 @@ public partial class MainPage : ContentPage
             .SetValueForKey((NSNumber)true, new NSString("developerExtrasEnabled"));
 #elif ANDROID
         e.WebView.Settings.JavaScriptEnabled = true;
+        Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
 #elif WINDOWS
         e.WebView.CoreWebView2.Settings.AreDevToolsEnabled = true;
 #endif

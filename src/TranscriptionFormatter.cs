@@ -45,6 +45,11 @@ public sealed class TranscriptionDocument
 
     public bool Failed { get; init; }
 
+    /// <summary>
+    /// Why a failed transcription failed.
+    /// </summary>
+    public string? ErrorMessage { get; init; }
+
     public bool AutomaticParagraphFormatting { get; init; }
 
     public double DurationSeconds { get; init; }

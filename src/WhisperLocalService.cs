@@ -121,7 +121,8 @@ public class WhisperLocalService
     }
 
     /// <summary>
-    /// Never throws: a missing model, an unreadable file or a cancellation gives a failed document.
+    /// Never throws: a missing model, an unreadable file or a cancellation gives a failed document
+    /// that holds the error's message.
     /// </summary>
     public async Task<TranscriptionDocument> TranscribeToDocumentAsync(string audioPath, TranscriptionOptions options)
     {
@@ -150,14 +151,15 @@ public class WhisperLocalService
         catch (Exception ex)
         {
             LicenseLog.Warning("Local transcription failed.", ("exceptionType", ex.GetType().FullName), ("message", ex.Message));
-            return CreateDocument([], audioPath, samples, options, failed: true);
+            return CreateDocument([], audioPath, samples, options, failed: true, ex.Message);
         }
     }
 
-    private static TranscriptionDocument CreateDocument(List<TranscriptionSegment> segments, string audioPath, float[] samples, TranscriptionOptions options, bool failed) =>
+    private static TranscriptionDocument CreateDocument(List<TranscriptionSegment> segments, string audioPath, float[] samples, TranscriptionOptions options, bool failed, string? errorMessage = null) =>
         new(segments)
         {
             Failed = failed,
+            ErrorMessage = errorMessage,
             AutomaticParagraphFormatting = options.AutomaticParagraphFormatting,
             DurationSeconds = (double)samples.Length / WhisperSampleRate,
             OriginalPath = audioPath,

@@ -59,7 +59,7 @@ public class MenuAndAboutTests
 
         try
         {
-            Assert.Equal(["About", "", "Edit", "Window", "Help"], menuBar.Menus.Select(menu => menu.Title));
+            Assert.Equal(["About", "", "File", "Edit", "Window", "Help"], menuBar.Menus.Select(menu => menu.Title));
             foreach (var action in menuBar.Actions)
                 action.Handler(action);
         }

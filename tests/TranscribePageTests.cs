@@ -10,7 +10,6 @@ namespace Transcribe2Text.Tests;
 public sealed class TranscribePageTests : IDisposable
 {
     private const string Done = "TRANSCRIÇÃO CONCLUÍDA";
-    private const string Failed = "Feedback de erro gerado";
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private BunitContext context = default!;
 
@@ -19,6 +18,20 @@ public sealed class TranscribePageTests : IDisposable
         public Task StartRecordingAsync() => throw new InvalidOperationException("No microphone permission.");
 
         public Task<string?> StopRecordingAsync() => Task.FromResult<string?>(null);
+    }
+
+    private sealed class UnpluggedSpeaker : IAudioPlaybackService
+    {
+        public bool IsLoaded => false;
+        public bool IsPlaying => false;
+        public TimeSpan Position => TimeSpan.Zero;
+        public TimeSpan Duration => TimeSpan.Zero;
+
+        public Task<bool> TryPrepareAsync(string? path) => Task.FromResult(false);
+        public Task PauseAsync() => Task.CompletedTask;
+        public Task ResumeAsync() => Task.CompletedTask;
+        public Task SeekAsync(TimeSpan position) => Task.CompletedTask;
+        public Task StopAsync() => throw new InvalidOperationException("The audio output device is gone.");
     }
 
     public void Dispose() => context.Dispose();
@@ -44,6 +57,7 @@ public sealed class TranscribePageTests : IDisposable
     {
         page.Find("#edit").Click();
         page.Find("#transcript-segment-0 textarea").Change(text);
+        page.Find("#edit").Click();
         Assert.Contains("As alterações ainda não foram salvas.", page.Markup);
     }
 
@@ -125,7 +139,7 @@ public sealed class TranscribePageTests : IDisposable
 
         page.Find("#cancel-transcription").Click();
 
-        page.WaitForAssertion(() => Assert.Contains(Failed, page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("canceled.", page.Markup), Wait);
         await upload.WaitAsync(Wait);
         Assert.Empty(page.FindAll("#cancel-transcription"));
     }
@@ -137,7 +151,7 @@ public sealed class TranscribePageTests : IDisposable
         var notes = Path.Combine(TestApp.Root, "notes.txt");
         File.WriteAllText(notes, "these are not sounds");
 
-        Import(page, notes, expected: Failed);
+        Import(page, notes, expected: "Not a WAVE file");
 
         Assert.False(page.Find("#record").HasAttribute("disabled"));
         Assert.False(page.Find("#transcribe-file-input").HasAttribute("disabled"));
@@ -156,6 +170,22 @@ public sealed class TranscribePageTests : IDisposable
 
         page.WaitForAssertion(() => Assert.Contains(Done, page.Markup), Wait);
         Assert.Equal("Transcrever", page.Find("#record").TextContent);
+    }
+
+    [Fact]
+    public async Task ATranscriptionThatThrowsLeavesImportAndRecordingUsable()
+    {
+        var page = ReadyPage(services => services.AddSingleton<IAudioPlaybackService>(new UnpluggedSpeaker()));
+
+        Import(page, TestApp.WriteToneWav("tone.wav"), expected: "Não foi possível transcrever o arquivo importado.");
+        Assert.False(page.Find("#transcribe-file-input").HasAttribute("disabled"));
+        page.Find("#record").Click();
+        page.WaitForAssertion(() => Assert.Equal("Parar", page.Find("#record").TextContent), Wait);
+        await Task.Delay(500);
+        page.Find("#record").Click();
+
+        page.WaitForAssertion(() => Assert.Contains(LanguageService.T("RecordingStartFailed"), page.Markup), Wait);
+        Assert.False(page.Find("#record").HasAttribute("disabled"));
     }
 
     [Fact]

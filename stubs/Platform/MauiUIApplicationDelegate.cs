@@ -18,7 +18,7 @@ public abstract class MauiUIApplicationDelegate
     {
         // The standard menus, each placed after the one before it.
         var previous = UIMenuIdentifier.None;
-        foreach (var identifier in new[] { UIMenuIdentifier.About, UIMenuIdentifier.File, UIMenuIdentifier.Edit, UIMenuIdentifier.Find, UIMenuIdentifier.Window, UIMenuIdentifier.Help })
+        foreach (var identifier in new[] { UIMenuIdentifier.About, UIMenuIdentifier.File, UIMenuIdentifier.Close, UIMenuIdentifier.Edit, UIMenuIdentifier.Find, UIMenuIdentifier.Window, UIMenuIdentifier.Help })
         {
             builder.InsertSiblingMenuAfter(UIMenu.Create(identifier.ToString(), null, identifier, UIMenuOptions.None, []), previous);
             previous = identifier;

@@ -2,7 +2,7 @@
 // bar with, and the pasteboard. UIMenuBuilder is the menu bar itself: a list of top-level menus.
 namespace UIKit;
 
-public enum UIMenuIdentifier { None, About, File, Edit, Find, Window, Help }
+public enum UIMenuIdentifier { None, About, File, Close, Edit, Find, Window, Help }
 
 [Flags]
 public enum UIMenuOptions { None = 0, DisplayInline = 1 }

@@ -176,7 +176,7 @@ public partial class Startup
             head.EnsureSuccessStatusCode();
             // Size is compared only when the server sends X-Linked-Size; without it or with an
             // unparsable value the file is always downloaded again.
-            if (head.Content.Headers.TryGetValues("X-Linked-Size", out var vals))
+            if (head.Headers.TryGetValues("X-Linked-Size", out var vals))
             {
                 if (long.TryParse(vals.FirstOrDefault(), out var remoteSize))
                 {

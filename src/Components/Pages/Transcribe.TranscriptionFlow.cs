@@ -53,7 +53,7 @@ namespace Transcribe2Text.Components.Pages
                 transcriptionOptions);
 
             transcriptionResult = document;
-            transcriptionReportError = null;
+            transcriptionReportError = document.ErrorMessage;
 
             if (!document.Failed)
             {
@@ -419,6 +419,7 @@ namespace Transcribe2Text.Components.Pages
                     await ResetBrowserFileInputAsync();
 
                 isUploading = false;
+                isProcessing = false;
                 StateHasChanged();
             }
         }

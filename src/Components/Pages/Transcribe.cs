@@ -93,7 +93,7 @@ namespace Transcribe2Text.Components.Pages
         {
             get
             {
-                if (HasTranscription)
+                if (HasTranscription && !isEditingTranscript)
                 {
                     return hasUnsavedTranscript
                         ? "Seu discurso foi convertido em texto pela IA. As alterações ainda não foram salvas."

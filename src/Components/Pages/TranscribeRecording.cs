@@ -82,9 +82,10 @@ namespace Transcribe2Text.Components.Pages
                     ? userFacing.BuildUserFacingFailureMessage(LanguageService.T("RecordingStartFailed"))
                     : LanguageService.T("RecordingStartFailed");
                 // One handler covers both start and stop-and-transcribe failures, and it always
-                // returns the button to "Gravar".
+                // returns the button to "Gravar" and clears the processing flag.
                 LicenseLog.Error(ex, "Recording or transcription failed.");
                 isRecording = false;
+                isProcessing = false;
                 buttonText = "Gravar";
             }
         }
@@ -141,7 +142,7 @@ namespace Transcribe2Text.Components.Pages
             }
             else
             {
-                statusMessage = LanguageService.Text("NoRecordedAudioFound", "Nenhum audio encontrado.");
+                statusMessage = LanguageService.Text("Nenhum audio encontrado.", "No audio found.");
             }
         }
     }
