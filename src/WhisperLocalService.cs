@@ -146,19 +146,19 @@ public class WhisperLocalService
                 segments.Add(new TranscriptionSegment(segment.Text, segment.Start, segment.End));
             }
 
-            return CreateDocument(segments, audioPath, samples, options, failed: false);
+            return CreateDocument(segments, audioPath, samples, options);
         }
         catch (Exception ex)
         {
             LicenseLog.Warning("Local transcription failed.", ("exceptionType", ex.GetType().FullName), ("message", ex.Message));
-            return CreateDocument([], audioPath, samples, options, failed: true, ex.Message);
+            return CreateDocument([], audioPath, samples, options, ex.Message);
         }
     }
 
-    private static TranscriptionDocument CreateDocument(List<TranscriptionSegment> segments, string audioPath, float[] samples, TranscriptionOptions options, bool failed, string? errorMessage = null) =>
+    private static TranscriptionDocument CreateDocument(List<TranscriptionSegment> segments, string audioPath, float[] samples, TranscriptionOptions options, string? errorMessage = null) =>
         new(segments)
         {
-            Failed = failed,
+            Failed = errorMessage is not null,
             ErrorMessage = errorMessage,
             AutomaticParagraphFormatting = options.AutomaticParagraphFormatting,
             DurationSeconds = (double)samples.Length / WhisperSampleRate,
