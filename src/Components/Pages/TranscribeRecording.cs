@@ -48,7 +48,7 @@ namespace Transcribe2Text.Components.Pages
 
                     // A null or missing recording only sets a message; nothing is transcribed
                     // then.
-                    await StateForStopTranscricaoAudioAsync(path);
+                    await TranscribeStoppedRecordingAsync(path);
                 }
                 else
                 {
@@ -106,7 +106,7 @@ namespace Transcribe2Text.Components.Pages
             SilentlyDeleteFile(transcriptionResult?.OriginalPath);
         }
 
-        private async Task StateForStopTranscricaoAudioAsync(string? path)
+        private async Task TranscribeStoppedRecordingAsync(string? path)
         {
             if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path))
             {
