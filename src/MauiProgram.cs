@@ -9,11 +9,11 @@ namespace Transcribe2Text;
 
 public static class MauiProgram
 {
-    public static Microsoft.Maui.Hosting.MauiApp CreateMauiApp()
+    public static MauiApp CreateMauiApp()
     {
         // Builds the app's host, registering the Blazor web view and the release, update, about
         // and licence services before the container is built.
-        var builder = Microsoft.Maui.Hosting.MauiApp.CreateBuilder();
+        var builder = MauiApp.CreateBuilder();
         builder
             .UseMauiApp<App>()
             .UseMauiCommunityToolkit()
@@ -22,15 +22,15 @@ public static class MauiProgram
         builder.Services.AddMauiBlazorWebView();
         // One options instance is filled here and registered as a singleton, so every consumer
         // shares the same app name, asset name, repository URL and update file name.
-        global::Transcribe2Text.Update.ReleaseManagerOptions releaseManagerOptions = new global::Transcribe2Text.Update.ReleaseManagerOptions();
+        var releaseManagerOptions = new ReleaseManagerOptions
         {
-            releaseManagerOptions.AppName = DisplayInfo.AppName;
-            releaseManagerOptions.AssetName = DisplayInfo.AppName;
-            releaseManagerOptions.GitHubRepositoryUrl = DisplayInfo.AppRepositoryUrl;
-            releaseManagerOptions.UpdateFileName = DisplayInfo.UpdateFileName;
-            releaseManagerOptions.TraceSource = null;
-        }
-        builder.Services.AddSingleton<global::Transcribe2Text.Update.ReleaseManagerOptions>(releaseManagerOptions);
+            AppName = DisplayInfo.AppName,
+            AssetName = DisplayInfo.AppName,
+            GitHubRepositoryUrl = DisplayInfo.AppRepositoryUrl,
+            UpdateFileName = DisplayInfo.UpdateFileName,
+            TraceSource = null
+        };
+        builder.Services.AddSingleton(releaseManagerOptions);
         builder.Services.AddSingleton<IReleaseManager, GitHubReleaseManager>();
         builder.Services.AddSingleton<IUpdaterBootstrapper, UpdaterBootstrapper>();
         builder.Services.AddSingleton<IUpdaterArgumentsProvider, DefaultUpdaterArgumentsProvider>();

@@ -20,7 +20,7 @@ namespace Transcribe2Text.Components.Pages
             {
                 // Yields once so the click handler returns and the UI can render before the
                 // clipboard work starts.
-                await System.Threading.Tasks.Task.Delay(1);
+                await Task.Delay(1);
 
                 if (OperatingSystem.IsMacCatalyst())
                 {
@@ -38,7 +38,7 @@ namespace Transcribe2Text.Components.Pages
                     }
 
                     // The "copied" label stays for 1.5 s and then goes back to "copy".
-                    await System.Threading.Tasks.Task.Delay(1500);
+                    await Task.Delay(1500);
                     SetCopyButtonText(LanguageService.T("copy"));
                     StateHasChanged();
 
@@ -52,7 +52,7 @@ namespace Transcribe2Text.Components.Pages
 
                 StateHasChanged();
 
-                await System.Threading.Tasks.Task.Delay(1500);
+                await Task.Delay(1500);
 
                 SetCopyButtonText(LanguageService.T("copy"));
                 StateHasChanged();
@@ -68,7 +68,7 @@ namespace Transcribe2Text.Components.Pages
         private async Task SaveTranscript()
         {
             ToggleSaveFormats();
-            await System.Threading.Tasks.Task.CompletedTask;
+            await Task.CompletedTask;
         }
 
         private async Task SelectAndSaveTranscriptionFormat(TranscriptionExportFormat format)

@@ -87,7 +87,7 @@ namespace Transcribe2Text.Components.Pages
             StateHasChanged();
         }
 
-        private async Task OnFilePicked(Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs e)
+        private async Task OnFilePicked(InputFileChangeEventArgs e)
         {
             var file = e.File;
             if (!await ConfirmDiscardUnsavedTranscriptAsync())
@@ -343,7 +343,7 @@ namespace Transcribe2Text.Components.Pages
                 statusMessage = "Áudio pronto. Preparando...";
                 StateHasChanged();
 
-                await System.Threading.Tasks.Task.Delay(150);
+                await Task.Delay(150);
 
                 if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
                 {

@@ -108,7 +108,7 @@ namespace Transcribe2Text.Components.Pages
 
         private async Task TranscribeStoppedRecordingAsync(string? path)
         {
-            if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path))
+            if (!string.IsNullOrEmpty(path) && File.Exists(path))
             {
                 isProcessing = true;
                 statusMessage = "Preparando o audio para transcricao...";
