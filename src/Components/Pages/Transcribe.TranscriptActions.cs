@@ -202,7 +202,7 @@ namespace Transcribe2Text.Components.Pages
         [SuppressMessage(
             "Design",
             "CA1068:Cancellation token parameters should come last",
-            Justification = "The Core transcript functions use the FirstDraft UI signature, with the cancellation token first.")]
+            Justification = "TranscriptionSessionMaintenance's audio copy helpers take the cancellation token first.")]
         private Task<bool> SaveTranscriptionAudioCopyAsync(
             CancellationToken cancellationToken,
             IReadOnlyList<TemporaryTranscriptionAudioAttempt>? preferredAttempts = null)

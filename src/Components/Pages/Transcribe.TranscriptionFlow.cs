@@ -20,7 +20,7 @@ namespace Transcribe2Text.Components.Pages
         [SuppressMessage(
             "Design",
             "MA0051:Method is too long",
-            Justification = "This remains the App-specific transcription orchestration; audio copy and secondary saving have already been extracted to Core helpers.")]
+            Justification = "This remains the App-specific transcription orchestration; audio copy and secondary saving have already been extracted to TranscriptionSessionMaintenance.")]
         private async Task TranscribeRecordedAudio(string audioPath)
         {
             if (isSaving)
@@ -320,8 +320,6 @@ namespace Transcribe2Text.Components.Pages
             isUploading = true;
             uploadProgress = 0;
             statusMessage = $"Enviando arquivo: {file.Name}";
-            StateHasChanged();
-
             StateHasChanged();
 
             try

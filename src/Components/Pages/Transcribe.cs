@@ -50,7 +50,7 @@ namespace Transcribe2Text.Components.Pages
         private int? pendingPlaybackSegmentScrollIndex;
         private double playbackPositionSeconds;
 
-        // env progresso upload
+        // Progresso do upload
         private int uploadProgress = 0;
         private const long MaxUploadSize = 1024L * 1024L * 1024L;
 
@@ -330,7 +330,7 @@ namespace Transcribe2Text.Components.Pages
 
                     // Navigation happens after the message is rendered; the method returns so no
                     // local transcription setup runs without access.
-                    NavigationManager.NavigateTo("/license");
+                    NavigationManager.NavigateTo(Constants.LicenseUrl);
                     return;
                 }
 
