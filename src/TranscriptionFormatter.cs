@@ -43,7 +43,7 @@ public sealed class TranscriptionDocument
 
     public IReadOnlyList<TranscriptionSegment> Segments => segments;
 
-    public bool Failed { get; init; }
+    public bool Failed => ErrorMessage is not null;
 
     /// <summary>
     /// Why a failed transcription failed.

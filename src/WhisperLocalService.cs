@@ -158,7 +158,6 @@ public class WhisperLocalService
     private static TranscriptionDocument CreateDocument(List<TranscriptionSegment> segments, string audioPath, float[] samples, TranscriptionOptions options, string? errorMessage = null) =>
         new(segments)
         {
-            Failed = errorMessage is not null,
             ErrorMessage = errorMessage,
             AutomaticParagraphFormatting = options.AutomaticParagraphFormatting,
             DurationSeconds = (double)samples.Length / WhisperSampleRate,
